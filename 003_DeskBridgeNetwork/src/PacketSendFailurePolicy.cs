@@ -1,0 +1,7 @@
+namespace DeskBridge.Network;
+
+public enum PacketSendFailurePolicy
+{
+    DisconnectOnFailure,
+    KeepConnectionOnFailure
+}
