@@ -15,6 +15,7 @@ public sealed class LanDiscoveryService : IAsyncDisposable
     private static readonly TimeSpan AnnouncementInterval = TimeSpan.FromSeconds(2);
 
     private readonly int _discoveryPort;
+    private readonly IPAddress _announcementAddress;
     private readonly IAppLogger? _logger;
 
     private CancellationTokenSource? _cts;
@@ -24,10 +25,14 @@ public sealed class LanDiscoveryService : IAsyncDisposable
     private UdpClient? _udpClient;
     private readonly object _identityLock = new();
 
-    public LanDiscoveryService(IAppLogger? logger = null, int discoveryPort = DefaultDiscoveryPort)
+    /// <summary>
+    /// Announcements go to announcementAddress, IPAddress.Broadcast unless given.
+    /// </summary>
+    public LanDiscoveryService(IAppLogger? logger = null, int discoveryPort = DefaultDiscoveryPort, IPAddress? announcementAddress = null)
     {
         _logger = logger;
         _discoveryPort = discoveryPort;
+        _announcementAddress = announcementAddress ?? IPAddress.Broadcast;
     }
 
     public event EventHandler<DeviceDiscoveredEventArgs>? DeviceDiscovered;
@@ -182,7 +187,7 @@ public sealed class LanDiscoveryService : IAsyncDisposable
     {
         await SendAnnouncementAsync(
             udpClient,
-            new IPEndPoint(IPAddress.Broadcast, _discoveryPort),
+            new IPEndPoint(_announcementAddress, _discoveryPort),
             cancellationToken).ConfigureAwait(false);
     }
 
