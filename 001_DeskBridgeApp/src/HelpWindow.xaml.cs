@@ -157,7 +157,7 @@ public partial class HelpWindow : Window
     /// Matching is case-insensitive and ignores surrounding whitespace, e.g. " EN-us " gives
     /// "en-US". Regional variants not listed, such as "en-GB" or "zh-TW", fall through to Japanese.
     /// </summary>
-    private static string NormalizeLanguage(string? language)
+    internal static string NormalizeLanguage(string? language)
     {
         return language?.Trim().ToLowerInvariant() switch
         {

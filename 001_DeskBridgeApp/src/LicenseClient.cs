@@ -6,7 +6,16 @@ namespace DeskBridge.App;
 
 public static class LicenseClient
 {
-    private const string ValidationUrl = "https://licensing.example/api/license-status.php";
+    /// <summary>
+    /// DESKBRIDGE_LICENSING_URL, when set, replaces the licensing server's base address for this
+    /// client and TrialClient, so that a stand-in on this machine can answer.
+    /// </summary>
+    internal static string ServerBaseAddress =>
+        Environment.GetEnvironmentVariable("DESKBRIDGE_LICENSING_URL") is { Length: > 0 } baseAddress
+            ? baseAddress.TrimEnd('/')
+            : "https://licensing.example";
+
+    private static string ValidationUrl => ServerBaseAddress + "/api/license-status.php";
     private static readonly HttpClient HttpClient = new()
     {
         Timeout = TimeSpan.FromSeconds(6)

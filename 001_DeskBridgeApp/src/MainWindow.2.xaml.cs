@@ -26,13 +26,6 @@ using DeskBridge.Network;
 using Application = System.Windows.Application;
 using Clipboard = System.Windows.Clipboard;
 using MessageBox = System.Windows.MessageBox;
-using ParkingBay = DeskBridge.App.EdgePlatformMonitorRegistry.ParkingBay;
-using PlatformMonitorLayoutSource = DeskBridge.App.EdgePlatformMonitorRegistry.PlatformMonitorLayoutSource;
-using PlatformMonitorState = DeskBridge.App.EdgePlatformMonitorRegistry.PlatformMonitorState;
-using RemoteScreenSharingMode = DeskBridge.Input.RemoteScreenSharingMode;
-using DispatcherTimer = DeskBridge.App.TimerDispatcherTimer;
-using PreciseParkStore = DeskBridge.App.EdgePlatformMonitorRegistry.PreciseParkStore;
-using PreciseRouteStore = DeskBridge.App.PreciseRouteStore;
 using WinImage = System.Windows.Controls.Image;
 
 namespace DeskBridge.App;
@@ -305,6 +298,7 @@ public partial class MainWindow : Window
                 ["接続先IP"] = "Peer IP",
                 ["ポート"] = "Port",
                 ["接続"] = "Connect",
+                ["切断"] = "Disconnect",
                 ["自動待受中"] = "Auto waiting",
                 ["このPC"] = "This PC",
                 ["PC名"] = "PC name",
@@ -481,6 +475,7 @@ public partial class MainWindow : Window
                 ["接続先IP"] = "연결 IP",
                 ["ポート"] = "포트",
                 ["接続"] = "연결",
+                ["切断"] = "연결 끊기",
                 ["このPC"] = "이 PC",
                 ["PC名"] = "PC 이름",
                 ["このPCのIP"] = "이 PC의 IP",
@@ -650,6 +645,7 @@ public partial class MainWindow : Window
                 ["接続先IP"] = "目标 IP",
                 ["ポート"] = "端口",
                 ["接続"] = "连接",
+                ["切断"] = "断开连接",
                 ["このPC"] = "这台电脑",
                 ["PC名"] = "电脑名称",
                 ["このPCのIP"] = "本机 IP",

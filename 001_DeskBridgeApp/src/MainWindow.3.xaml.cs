@@ -3,10 +3,7 @@ namespace DeskBridge.App;
 using DeskBridge.Core.Configuration;
 using DeskBridge.Core.Diagnostics;
 using DeskBridge.Input.Clipboard;
-using DeskBridge.Input.WindowsHooks;
 using DeskBridge.Network;
-using DeskBridge.Network.Transport;
-using DeskBridge.Network.Udp;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
@@ -14,7 +11,6 @@ using System.IO.Compression;
 using System.Threading;
 using System.Windows;
 using System.Windows.Media.Animation;
-using VExclusiveModeState = Vortice.DXGI.ExclusiveModeState;
 
 public partial class MainWindow : Window
 {

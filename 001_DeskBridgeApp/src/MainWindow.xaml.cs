@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Globalization;
+using System.Text.RegularExpressions;
 using System.Windows;
 
 namespace DeskBridge.App;
@@ -286,5 +288,57 @@ public partial class MainWindow : Window
             "ko-KR" => translation.Korean,
             _ => translation.Chinese,
         };
+    }
+
+    /// <summary>
+    /// Trims the message and turns Windows line breaks into "\n", the form the table keys use.
+    /// </summary>
+    private static string NormalizeLocalizationSource(string message)
+    {
+        return message.Trim().Replace("\r\n", "\n", StringComparison.Ordinal);
+    }
+
+    private static string NormalizeLanguage(string? language)
+    {
+        return HelpWindow.NormalizeLanguage(language);
+    }
+
+    /// <summary>
+    /// Matches the text against the format entries of the language's UiTranslations, such as
+    /// "{0}:{1} へ接続しています。", and returns the translation with the values put back. Null when
+    /// the language has no table or no format entry matches.
+    /// </summary>
+    private static string? LocalizeDynamicLogMessage(string source, string language)
+    {
+        if (!UiTranslations.TryGetValue(language, out var translations))
+        {
+            return null;
+        }
+
+        foreach (var (format, translation) in translations)
+        {
+            if (!format.Contains("{0}", StringComparison.Ordinal))
+            {
+                continue;
+            }
+
+            // Each {n} becomes a group named pn, so a translation may put the values in another
+            // order.
+            var pattern = "^" + Regex.Replace(Regex.Escape(format), @"\\\{(\d+)}", "(?<p$1>.+?)") + "$";
+            var match = Regex.Match(source, pattern, RegexOptions.Singleline);
+            if (!match.Success)
+            {
+                continue;
+            }
+
+            var values = Enumerable.Range(0, 10)
+                .Select(index => match.Groups["p" + index])
+                .TakeWhile(group => group.Success)
+                .Select(group => (object)group.Value)
+                .ToArray();
+            return string.Format(CultureInfo.CurrentCulture, translation, values);
+        }
+
+        return null;
     }
 }

@@ -53,18 +53,18 @@ internal static class MediaFoundationH264Diagnostics
 
             return new H264EncoderDiagnostics(
                 MediaFoundationAvailable: true,
-                EncoderTransforms: encoders,
-                DecoderTransforms: decoders,
-                Error: null);
+                Encoders: encoders,
+                Decoders: decoders,
+                ErrorMessage: null);
         }
         catch (Exception exception) when (
             exception is SharpGenException or COMException or InvalidOperationException or NotSupportedException)
         {
             return new H264EncoderDiagnostics(
                 MediaFoundationAvailable: false,
-                EncoderTransforms: Array.Empty<H264TransformInfo>(),
-                DecoderTransforms: Array.Empty<H264TransformInfo>(),
-                Error: exception.Message);
+                Encoders: Array.Empty<H264TransformInfo>(),
+                Decoders: Array.Empty<H264TransformInfo>(),
+                ErrorMessage: exception.Message);
         }
         finally
         {
@@ -155,7 +155,7 @@ internal static class MediaFoundationH264Diagnostics
     /// Missing attributes surface as SharpGenException, mapped to null so one absent attribute does
     /// not fail the whole entry.
     /// </summary>
-    private static string? TryGetString(IMFAttributes attributes, Guid key)
+    internal static string? TryGetString(IMFAttributes attributes, Guid key)
     {
         try
         {

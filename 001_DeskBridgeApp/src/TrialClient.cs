@@ -6,7 +6,7 @@ namespace DeskBridge.App;
 
 public static class TrialClient
 {
-    private const string TrialStatusUrl = "https://licensing.example/deskbridge/api/trial-status.php";
+    private static string TrialStatusUrl => LicenseClient.ServerBaseAddress + "/deskbridge/api/trial-status.php";
     private static readonly HttpClient HttpClient = new()
     {
         Timeout = TimeSpan.FromSeconds(4)

@@ -46,6 +46,26 @@ public sealed class InputPacket
 
     public bool RemoteScreenH264Supported { get; set; }
 
+    public byte[]? RemoteScreenImage { get; set; }
+
+    public string? RemoteScreenCodec { get; set; }
+
+    public int RemoteScreenWidth { get; set; }
+
+    public int RemoteScreenHeight { get; set; }
+
+    public int RemoteScreenLeft { get; set; }
+
+    public int RemoteScreenTop { get; set; }
+
+    public int RemoteScreenEncodedWidth { get; set; }
+
+    public int RemoteScreenEncodedHeight { get; set; }
+
+    public bool? RemoteHostRunningAsAdministrator { get; set; }
+
+    public bool? RemoteHostSecureDesktopEnabled { get; set; }
+
     public InputPacket CreatePong(string deviceId)
     {
         return new InputPacket

@@ -27,5 +27,6 @@ public enum PacketType
     RemoteScreenFrame,
     RemoteScreenStreamStart,
     RemoteScreenStreamStop,
-    Error
+    Error,
+    MouseRelativeMove
 }

@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace DeskBridge.App;
+
+public partial class App : Application
+{
+}
