@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using DeskBridge.Network;
 
 namespace DeskBridge.Tests;
@@ -11,7 +9,7 @@ public sealed class ConnectionTests
     [Fact]
     public async Task VerifiedClientExchangesPacketsBothWays()
     {
-        var port = FreeTcpPort();
+        var port = FreePorts.Tcp();
         await using var server = new SecondaryServer("viewed-pc");
         await server.StartAsync(port);
         await using var client = new PrimaryClient();
@@ -41,7 +39,7 @@ public sealed class ConnectionTests
     [Fact]
     public async Task RefusedPingLeavesClientNotConnected()
     {
-        var port = FreeTcpPort();
+        var port = FreePorts.Tcp();
         await using var server = new SecondaryServer("viewed-pc")
         {
             PingResponseFactory = (ping, _) => ping.CreatePong("viewed-pc")
@@ -63,7 +61,7 @@ public sealed class ConnectionTests
     [Fact]
     public async Task ANewClientOfTheSameDeviceReplacesTheOlder()
     {
-        var port = FreeTcpPort();
+        var port = FreePorts.Tcp();
         await using var server = new SecondaryServer("viewed-pc");
         await server.StartAsync(port);
         await using var older = new PrimaryClient();
@@ -93,7 +91,7 @@ public sealed class ConnectionTests
     public async Task EncryptedSessionNeedsTheSameKeyOnBothEnds()
     {
         var serverKey = Enumerable.Range(1, 32).Select(value => (byte)value).ToArray();
-        var port = FreeTcpPort();
+        var port = FreePorts.Tcp();
         await using var server = new SecondaryServer("viewed-pc") { EncryptionKeyFactory = (_, _, _) => serverKey };
         await server.StartAsync(port);
 
@@ -143,14 +141,5 @@ public sealed class ConnectionTests
         var next = new TaskCompletionSource<PacketReceivedEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
         client.PacketReceived += (_, e) => next.TrySetResult(e);
         return next.Task;
-    }
-
-    private static int FreeTcpPort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
     }
 }

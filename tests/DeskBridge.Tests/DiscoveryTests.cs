@@ -14,7 +14,7 @@ public sealed class DiscoveryTests
     [Fact]
     public async Task TwoServicesReportEachOtherAfterAGarbageDatagram()
     {
-        var port = FreeUdpPort();
+        var port = FreePorts.Udp();
         await using var first = new LanDiscoveryService(discoveryPort: port, announcementAddress: LoopbackBroadcast);
         await using var second = new LanDiscoveryService(discoveryPort: port, announcementAddress: LoopbackBroadcast);
         var firstHeard = FirstDeviceHeard(first, "second");
@@ -38,7 +38,7 @@ public sealed class DiscoveryTests
     [Fact]
     public async Task ServiceSkipsItsOwnAnnouncementAndOtherGroups()
     {
-        var port = FreeUdpPort();
+        var port = FreePorts.Udp();
         await using var listener = new LanDiscoveryService(discoveryPort: port, announcementAddress: LoopbackBroadcast);
         await using var otherGroup = new LanDiscoveryService(discoveryPort: port, announcementAddress: LoopbackBroadcast);
         await using var sameGroup = new LanDiscoveryService(discoveryPort: port, announcementAddress: LoopbackBroadcast);
@@ -69,11 +69,5 @@ public sealed class DiscoveryTests
             }
         };
         return heard.Task;
-    }
-
-    private static int FreeUdpPort()
-    {
-        using var probe = new UdpClient(new IPEndPoint(IPAddress.Any, 0));
-        return ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
     }
 }

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using DeskBridge.App;
 using DeskBridge.Stubs.Licensing;
 
@@ -14,7 +12,7 @@ public sealed class LicensingTests
     [Fact]
     public async Task LicenceKeyIsRefusedByTheServerAndUnavailableWithoutOne()
     {
-        var baseAddress = $"http://127.0.0.1:{FreeTcpPort()}";
+        var baseAddress = $"http://127.0.0.1:{FreePorts.Tcp()}";
         Environment.SetEnvironmentVariable("DESKBRIDGE_LICENSING_URL", baseAddress);
 
         var unreachable = await LicenseClient.ValidateAsync("KEY-1234", "fingerprint", "PC");
@@ -28,7 +26,7 @@ public sealed class LicensingTests
     [Fact]
     public async Task TrialIsExpiredOnTheServerAndUnavailableWithoutOne()
     {
-        var baseAddress = $"http://127.0.0.1:{FreeTcpPort()}";
+        var baseAddress = $"http://127.0.0.1:{FreePorts.Tcp()}";
         Environment.SetEnvironmentVariable("DESKBRIDGE_LICENSING_URL", baseAddress);
         var localStart = new DateTimeOffset(2026, 12, 1, 0, 0, 0, TimeSpan.Zero);
 
@@ -37,14 +35,5 @@ public sealed class LicensingTests
         using var server = new LicensingStandIn(baseAddress + "/");
         var status = await TrialClient.GetStatusAsync("fingerprint", localStart);
         Assert.Equal((true, "expired", 0, localStart), (status.Available, status.Status, status.DaysRemaining, status.StartedAt));
-    }
-
-    private static int FreeTcpPort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
     }
 }
