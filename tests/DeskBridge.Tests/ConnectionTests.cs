@@ -88,6 +88,28 @@ public sealed class ConnectionTests
     }
 
     [Fact]
+    public async Task FailedSendKeepsOrDropsTheClientByPolicy()
+    {
+        var port = FreePorts.Tcp();
+        await using var server = new SecondaryServer("viewed-pc");
+        await server.StartAsync(port);
+        await using var client = new PrimaryClient();
+        await client.ConnectAsync("127.0.0.1", port);
+        Assert.True(await client.VerifyConnectionAsync("viewer-pc", Timeout));
+        var frame = new InputPacket { Type = PacketType.RemoteScreenFrame, TargetDeviceId = "viewer-pc" };
+        using var cancelled = new CancellationTokenSource();
+        cancelled.Cancel();
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            server.SendToConnectedClientAsync(frame, PacketSendFailurePolicy.KeepConnectionOnFailure, cancelled.Token));
+        Assert.True(server.HasConnectedClientForDevice("viewer-pc"));
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            server.SendToConnectedClientAsync(frame, PacketSendFailurePolicy.DisconnectOnFailure, cancelled.Token));
+        Assert.False(server.HasConnectedClientForDevice("viewer-pc"));
+    }
+
+    [Fact]
     public async Task EncryptedSessionNeedsTheSameKeyOnBothEnds()
     {
         var serverKey = Enumerable.Range(1, 32).Select(value => (byte)value).ToArray();
