@@ -72,11 +72,10 @@ public partial class HelpWindow : Window
             Foreground = TextBrush,
             Margin = new Thickness(0, 0, 0, 7)
         };
-        // Body text has no wrapping set, so long sentences are clipped or widen the card rather
-        // than breaking lines.
         var body = new System.Windows.Controls.TextBlock
         {
             Text = section.Body,
+            TextWrapping = TextWrapping.Wrap,
             FontSize = 13,
             LineHeight = 21,
             Foreground = MutedTextBrush

@@ -52,12 +52,13 @@ internal sealed class MediaFoundationH264Decoder : IDisposable
         fps = Math.Clamp(fps, 15, 60);
 
         var session = MediaFoundationSession.Start();
+        IMFTransform? transform = null;
         try
         {
             // Unlike the encoder, any synchronous decoder is accepted, the first in sorted order.
             using var activate = FindH264Decoder()
                 ?? throw new NotSupportedException("No H.264 decoder MFT was found.");
-            var transform = activate.ActivateObject<IMFTransform>();
+            transform = activate.ActivateObject<IMFTransform>();
 
             ConfigureDecoder(transform, width, height);
             transform.ProcessMessage(TMessageType.NotifyBeginStreaming, UIntPtr.Zero);
@@ -67,6 +68,7 @@ internal sealed class MediaFoundationH264Decoder : IDisposable
         }
         catch
         {
+            transform?.Dispose();
             session.Dispose();
             throw;
         }
@@ -80,12 +82,16 @@ internal sealed class MediaFoundationH264Decoder : IDisposable
         _transform.ProcessInput(0, sample, 0);
 
         // If no frame comes out, a drain forces buffered output; this trades pipeline depth for
-        // one picture per input.
+        // one picture per input. Every drained frame is read so the decoder takes input again, and
+        // the newest is shown.
         var output = MediaFoundationH264CodecHelpers.TryProcessOutput(_transform, _width, _height);
         if (output is null)
         {
             _transform.ProcessMessage(TMessageType.CommandDrain, UIntPtr.Zero);
-            output = MediaFoundationH264CodecHelpers.TryProcessOutput(_transform, _width, _height);
+            while (MediaFoundationH264CodecHelpers.TryProcessOutput(_transform, _width, _height) is { } drained)
+            {
+                output = drained;
+            }
         }
 
         // Returns null when even the drain produced no frame.
@@ -157,8 +163,12 @@ internal sealed class MediaFoundationH264Decoder : IDisposable
 
         try
         {
-            // Only the first entry is wrapped; any further entries in the array are not released
-            // here.
+            // Only the first entry is wrapped; the references of any further entries are released.
+            for (var index = 1; index < count; index++)
+            {
+                Marshal.Release(Marshal.ReadIntPtr(activatesPointer, index * IntPtr.Size));
+            }
+
             var activatePointer = Marshal.ReadIntPtr(activatesPointer);
             return activatePointer == IntPtr.Zero ? null : new IMFActivate(activatePointer);
         }

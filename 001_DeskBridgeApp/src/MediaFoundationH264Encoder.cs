@@ -60,13 +60,14 @@ internal sealed class MediaFoundationH264Encoder : IDisposable
         fps = Math.Clamp(fps, 15, 60);
 
         var session = MediaFoundationSession.Start();
+        IMFTransform? transform = null;
         try
         {
             // Disposing the activate after ActivateObject leaves the transform alive, since the
             // transform holds its own reference.
             using var activate = FindSoftwareH264Encoder()
                 ?? throw new NotSupportedException("No synchronous software H.264 encoder MFT was found.");
-            var transform = activate.ActivateObject<IMFTransform>();
+            transform = activate.ActivateObject<IMFTransform>();
 
             ConfigureEncoder(transform, width, height, fps);
             // Begin-streaming and start-of-stream must follow type setup and precede the first
@@ -78,8 +79,9 @@ internal sealed class MediaFoundationH264Encoder : IDisposable
         }
         catch
         {
-            // The session is released on any failure because the caller never receives an object
-            // to dispose.
+            // The transform and session are released on any failure because the caller never
+            // receives an object to dispose.
+            transform?.Dispose();
             session.Dispose();
             throw;
         }

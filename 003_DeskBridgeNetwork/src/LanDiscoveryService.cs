@@ -165,7 +165,7 @@ public sealed class LanDiscoveryService : IAsyncDisposable
             {
                 await SendAnnouncementAsync(udpClient, cancellationToken).ConfigureAwait(false);
                 // The delay follows the send, so the first announcement goes out at once. A failed
-                // send skips the delay and retries straight away.
+                // send waits the same interval before the next try.
                 await Task.Delay(AnnouncementInterval, cancellationToken).ConfigureAwait(false);
             }
             catch (OperationCanceledException)
@@ -179,6 +179,7 @@ public sealed class LanDiscoveryService : IAsyncDisposable
             catch (Exception ex) when (ex is SocketException or IOException)
             {
                 _logger?.Warning($"LAN discovery announce failed: {ex.Message}");
+                await Task.Delay(AnnouncementInterval, cancellationToken).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
             }
         }
     }

@@ -53,7 +53,18 @@ public sealed partial class SecondaryServer : IAsyncDisposable
 
         _serverCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         _listener = new TcpListener(IPAddress.Any, port);
-        _listener.Start();
+        try
+        {
+            _listener.Start();
+        }
+        catch
+        {
+            _listener = null;
+            _serverCts.Dispose();
+            _serverCts = null;
+            throw;
+        }
+
         _acceptTask = AcceptLoopAsync(_serverCts.Token);
         _logger?.Info($"Secondary server listening on port {port}");
         ConnectionStatusChanged?.Invoke(this, new ConnectionStatusChangedEventArgs(false, $"待受中: ポート {port}", null));

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using DeskBridge.Network;
 
 namespace DeskBridge.Tests;
@@ -34,6 +36,23 @@ public sealed class ConnectionTests
 
         await Assert.ThrowsAsync<InvalidOperationException>(() =>
             server.SendToConnectedClientAsync(new InputPacket { Type = PacketType.KeyUp, TargetDeviceId = "absent-pc" }));
+    }
+
+    [Fact]
+    public async Task StartOnABusyPortThrowsAndALaterStartListens()
+    {
+        var port = FreePorts.Tcp();
+        await using var server = new SecondaryServer("viewed-pc");
+        var blocker = new TcpListener(IPAddress.Any, port);
+        blocker.Start();
+        await Assert.ThrowsAsync<SocketException>(() => server.StartAsync(port));
+        blocker.Stop();
+        Assert.False(server.IsRunning);
+
+        await server.StartAsync(port);
+        await using var client = new PrimaryClient();
+        await client.ConnectAsync("127.0.0.1", port);
+        Assert.True(await client.VerifyConnectionAsync("viewer-pc", Timeout));
     }
 
     [Fact]

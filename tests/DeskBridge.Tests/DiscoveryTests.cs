@@ -58,6 +58,30 @@ public sealed class DiscoveryTests
         Assert.All(heard, deviceId => Assert.Equal("same", deviceId));
     }
 
+    [Fact]
+    public async Task FailedAnnouncementWaitsForTheNextInterval()
+    {
+        var logger = new CountingLogger();
+        await using (var service = new LanDiscoveryService(logger, FreePorts.Udp(), IPAddress.IPv6Loopback))
+        {
+            await Task.Run(() => service.StartAsync(new DiscoveryIdentity("only", "Only", "Secondary", 1, "group"))).WaitAsync(Timeout);
+            await Task.Delay(500);
+        }
+
+        Assert.Equal(1, logger.Warnings);
+    }
+
+    private sealed class CountingLogger : DeskBridge.Core.IAppLogger
+    {
+        public int Warnings;
+
+        public void Info(string message)
+        {
+        }
+
+        public void Warning(string message) => Interlocked.Increment(ref Warnings);
+    }
+
     private static Task<DiscoveredDevice> FirstDeviceHeard(LanDiscoveryService service, string deviceId)
     {
         var heard = new TaskCompletionSource<DiscoveredDevice>(TaskCreationOptions.RunContinuationsAsynchronously);
