@@ -202,7 +202,8 @@ public partial class MainWindow : Window
 
         var encodedWidth = request.RemoteScreenMaxEncodedWidth > 0 ? Math.Min(request.RemoteScreenMaxEncodedWidth, screen.Width) : screen.Width;
         var encodedHeight = Math.Max(1, (int)((long)screen.Height * encodedWidth / screen.Width));
-        using var scaled = encodedWidth == screen.Width ? null : new Bitmap(capture, encodedWidth, encodedHeight);
+        // The H.264 encoder scales the capture itself while converting it to NV12.
+        using var scaled = useH264 || encodedWidth == screen.Width ? null : new Bitmap(capture, encodedWidth, encodedHeight);
         var picture = scaled ?? capture;
 
         byte[]? imageBytes;
