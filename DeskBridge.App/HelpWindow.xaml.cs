@@ -19,8 +19,8 @@ public partial class HelpWindow : Window
     {
         // Every switch below matches only the canonical tags returned here, so a new language must
         // be added to NormalizeLanguage and to each switch, or it silently shows Japanese.
-        var l = NormalizeLanguage(language);
-        var sections = l switch
+        var normalizedLanguage = NormalizeLanguage(language);
+        var sections = normalizedLanguage switch
         {
             "en-US" => BuildEnglishSections(),
             "ko-KR" => BuildKoreanSections(),
@@ -28,21 +28,21 @@ public partial class HelpWindow : Window
             _ => BuildJapaneseSections()
         };
 
-        TitleText.Text = l switch
+        TitleText.Text = normalizedLanguage switch
         {
             "en-US" => "DeskBridge Help",
             "ko-KR" => "DeskBridge 도움말",
             "zh-CN" => "DeskBridge 帮助",
             _ => "DeskBridge ヘルプ"
         };
-        LeadText.Text = l switch
+        LeadText.Text = normalizedLanguage switch
         {
             "en-US" => "Check connection, Flow, game mode, and recovery controls here.",
             "ko-KR" => "연결, Flow, 게임 모드, 복구 조작을 여기에서 확인할 수 있습니다.",
             "zh-CN" => "在这里查看连接、Flow、游戏模式和恢复操作。",
             _ => "接続、Flow、ゲームモード、復旧操作をここで確認できます。"
         };
-        CloseButton.Content = l switch
+        CloseButton.Content = normalizedLanguage switch
         {
             "en-US" => "Close",
             "ko-KR" => "닫기",

@@ -147,7 +147,7 @@ internal sealed class MediaFoundationH264Encoder : IDisposable
         }
 
         IMFActivate? selected = null;
-        var selectedIsVortice = false;
+        var selectedIsPreferred = false;
 
         try
         {
@@ -162,22 +162,22 @@ internal sealed class MediaFoundationH264Encoder : IDisposable
                 var candidate = new IMFActivate(activatePointer);
                 // Once the preferred encoder is found, every later entry is released without being
                 // read.
-                if (selectedIsVortice)
+                if (selectedIsPreferred)
                 {
                     candidate.Dispose();
                     continue;
                 }
 
-                var isVortice = string.Equals(
+                var isPreferred = string.Equals(
                     MediaFoundationH264CodecHelpers.TryGetString(candidate, TransformAttributeKeys.MftFriendlyNameAttribute),
                     "H264 Encoder MFT",
                     StringComparison.OrdinalIgnoreCase);
 
-                if (selected is null || isVortice)
+                if (selected is null || isPreferred)
                 {
                     selected?.Dispose();
                     selected = candidate;
-                    selectedIsVortice = isVortice;
+                    selectedIsPreferred = isPreferred;
                     continue;
                 }
 
