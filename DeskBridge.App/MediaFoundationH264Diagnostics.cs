@@ -34,8 +34,7 @@ internal static class MediaFoundationH264Diagnostics
         var started = false;
         try
         {
-            var startup = MediaFactory.MFStartup(true);
-            startup.CheckError();
+            MediaFactory.MFStartup(true).CheckError();
             // Set only after startup succeeds, so the finally block never calls MFShutdown without
             // a matching MFStartup.
             started = true;

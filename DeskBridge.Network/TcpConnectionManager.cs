@@ -8,7 +8,7 @@ public sealed class TcpConnectionManager : IAsyncDisposable
     {
         PrimaryClient = new PrimaryClient(logger);
         SecondaryServer = new SecondaryServer(deviceId, logger);
-        DiscoveryService = new LanDiscoveryService(logger, 24801);
+        DiscoveryService = new LanDiscoveryService(logger, LanDiscoveryService.DefaultDiscoveryPort);
     }
 
     public PrimaryClient PrimaryClient { get; }
